@@ -1,0 +1,29 @@
+using Google.Cloud.Firestore.V1;
+using Google.Type;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+
+namespace calbeTia
+{
+    public class ClsQuoteData
+    {
+        public string timestamp { get; set; }
+        public decimal eth { get; set; }
+        public decimal btc { get; set; }
+
+        public DateTime TimeStamp()
+        {
+            string? ts = this.timestamp;
+            DateTime tempo = DateTime.Parse(ts + "Z").ToUniversalTime();
+            return tempo;
+        }
+
+        internal object getDbObject()
+        {
+            string json = JsonConvert.SerializeObject(this);
+            Dictionary<string, object> map = JsonConvert.DeserializeObject<Dictionary<string, object>>(json);
+            return map;
+        }
+    }
+}
