@@ -10,7 +10,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json.Serialization;
 using System.Text.Json;
 using Newtonsoft.Json;
-using static Google.Cloud.Firestore.V1.StructuredQuery.Types;
 using log4net.Repository;
 using log4net;
 using log4net.Appender;

@@ -19,12 +19,10 @@ using Binance.Net.Objects.Models.Spot.Socket;
 using OKX.Api;
 using OKX.Api.Account;
 using OKX.Api.Public;
-using OKX.Api.Market;
 using OKX.Api.Trade;
 using OKX.Api.Common;
 
 using BigQuote = System.Collections.Generic.Dictionary<string, calbeTia.QuoteEntry>;
-using CryptoExchange.Net.Authentication;
 
 namespace calbeTia
 {

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Google.Api.Gax;
 using Google.Cloud.PubSub.V1;
 using Grpc.Core;
 
@@ -18,7 +19,7 @@ namespace calbeTia
             Global.AddInfo("Wait to listen channel " + subid);
             try
             {
-                SubscriberServiceApiClient subscriberService = await SubscriberServiceApiClient.CreateAsync();
+                SubscriberServiceApiClient subscriberService = await new SubscriberServiceApiClientBuilder { EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.BuildAsync();
 
                 TopicName topicName = TopicName.FromProjectTopic("galroza-server", "clientQ");
                 subscriptionName = new SubscriptionName("galroza-server", subid);
@@ -31,7 +32,7 @@ namespace calbeTia
                 Global.AddInfo("*** WARNING: overwrite the existed Subscription " + subid+ ". ***");
             }
 
-            SubscriberClient subscriber = await SubscriberClient.CreateAsync(subscriptionName);
+            SubscriberClient subscriber = await new SubscriberClientBuilder { SubscriptionName = subscriptionName, EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.BuildAsync();
             Global.AddInfo("Listen to " + subid);
             Global.subscriptionId = subid;
 
@@ -54,7 +55,7 @@ namespace calbeTia
                 if (!String.IsNullOrEmpty(subId))
                 {
                     Global.AddInfo("Wait to remove channel " + subId);
-                    SubscriberServiceApiClient subscriberService = SubscriberServiceApiClient.Create();
+                    SubscriberServiceApiClient subscriberService = new SubscriberServiceApiClientBuilder { EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.Build();
                     SubscriptionName subscriptionName = new SubscriptionName(projectId, subId);
                     await subscriberService.DeleteSubscriptionAsync(subscriptionName);
                 }

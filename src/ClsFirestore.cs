@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using static System.Net.WebRequestMethods;
 using File = System.IO.File;
 using System.Collections.Generic;
-using Google.Cloud.Firestore.V1;
 using Google.Api;
 using Google.Protobuf.Collections;
 using System.Net.NetworkInformation;

@@ -1,6 +1,6 @@
-using Binance.Net.Objects.Models.Futures;
 using CryptoExchange.Net.Objects;
 using Google.Cloud.Firestore;
+using Google.Api.Gax;
 using Google.Cloud.PubSub.V1;
 using Grpc.Core;
 using Newtonsoft.Json;
@@ -53,7 +53,7 @@ namespace calbeTia
             string projectId = "galroza-server";
             string topicId = "serverQ";
             TopicName topicName = TopicName.FromProjectTopic(projectId, topicId);
-            if (_publisher==null) _publisher = await PublisherClient.CreateAsync(topicName);
+            if (_publisher==null) _publisher = await new PublisherClientBuilder { TopicName = topicName, EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.BuildAsync();
             await _publisher.PublishAsync(msg);         
         }
 

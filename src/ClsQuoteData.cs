@@ -1,5 +1,3 @@
-using Google.Cloud.Firestore.V1;
-using Google.Type;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

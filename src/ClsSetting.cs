@@ -1,5 +1,4 @@
 using Google.Cloud.Firestore;
-using Google.Cloud.Firestore.V1;
 using Google.Type;
 using System.Collections.Generic;
 using System.Linq;

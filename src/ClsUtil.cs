@@ -1,5 +1,4 @@
 using Google.Cloud.Firestore;
-using Google.Cloud.Firestore.V1;
 using Google.Protobuf.Collections;
 using Newtonsoft.Json;
 using System;
@@ -8,7 +7,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Threading.Tasks;
-using static Google.Cloud.Firestore.V1.StructuredQuery.Types;
 
 namespace calbeTia
 {

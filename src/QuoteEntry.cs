@@ -2,7 +2,6 @@
  * Holds one price update for 執行報價; price2 is set only in premium-index entries, where it holds the
  * Coinbase price.
  */
-using OKX.Api.Market;
 using OKX.Api.Public;
 
 using Binance.Net.Objects;

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.ComponentModel;
 using Google.Cloud.Firestore;
 using static calbeTia.ClsUtil;
-using calbeTia.Exchange;
 using Google.Api;
 using System.Reflection;
 
