@@ -643,7 +643,6 @@ namespace calbeTia
 
             if (qe.symbol == "PINDEX")
             {
-                qe.price = qe.price / 1.0e8M;
                 Global.AddInfo($"({qe.timestamp:yyyy-MM-dd HH:mm:ss}) {qe.symbol}={qe.price-qe.price2} ({qe.price}, {qe.price2})");
                 await ExecQuote(qe);
                 return;
@@ -687,7 +686,6 @@ namespace calbeTia
             if (n == 1)
             {
                 _lastTick[qidx] = tick;
-                qe.price = qe.price / 1.0e8M;
                 Global.AddInfo($"({qe.timestamp:yyyy-MM-dd HH:mm:ss}) {qe.symbol}={qe.price}");
             }
             else if (n == 2)
@@ -699,8 +697,8 @@ namespace calbeTia
                     return; // wait for the other one
                 }
 
-                qe.price = _lastPrice[0] / 1.0e8M;
-                qe.price2 = _lastPrice[1] / 1.0e8M;
+                qe.price = _lastPrice[0];
+                qe.price2 = _lastPrice[1];
                 Global.AddInfo($"({qe.timestamp.ToString("yyyy/MM/dd HH:mm:ss")}) {Global.quoteSymbols[0]},{Global.quoteSymbols[1]}={qe.price},{qe.price2}");
             }
 
