@@ -39,6 +39,7 @@ namespace calbeTia
                     DisplayMemoryUsage();
                 }
 
+                await SendAlive();
                 await Task.Delay(1003);
             }
         }

@@ -41,6 +41,7 @@ namespace calbeTia
 
         public static void ProgramExit(int code) {
             Global.agent.DoLogout().Wait();
+            if (!Global.KEEP_CHANNEL) Global.channel.RemoveSubscription().Wait();
             Global.monitor.SendStatus("notify", "stop").Wait();
             Global.AddInfo("Stop Worker.");
             _ = DelayExit(code);
