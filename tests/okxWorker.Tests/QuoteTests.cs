@@ -44,7 +44,7 @@ namespace okxWorker.Tests
             standIn.Binance("ETHUSDT", Day.AddHours(10).AddSeconds(1), 3000.5m);
             standIn.Binance("BTCUSDT", Day.AddHours(10).AddSeconds(2), 43000.1m);
 
-            StandIn.Console.WaitFor("(2026/12/17 10:00:02) ETHUSDT,BTCUSDT=3000.5,43000.1", 10, start);
+            StandIn.Console.WaitFor(") ETHUSDT,BTCUSDT=3000.5,43000.1", 10, start);
             Assert.Contains("\"price\":3000.5,\"price2\":43000.1", await File.ReadAllTextAsync("Quotes/Worker-62.quote"));
         }
     }

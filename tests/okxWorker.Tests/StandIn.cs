@@ -112,10 +112,14 @@ namespace okxWorker.Tests
             Global.systemReady = true;
         }
 
+        /// <summary>
+        /// Logs out and forgets the strategy, which a new strategy's constructor would otherwise read.
+        /// </summary>
         public static async Task StopWorker()
         {
             await Global.agent.DoLogout();
             Global.systemReady = false;
+            Global.workStrategy = null;
         }
 
         public static string Doc(string id) => File.ReadAllText($"data/StgPool/{id}.json");

@@ -34,6 +34,12 @@ namespace okxWorker.Tests
             output.WaitFor("All symbols are unregistered.");
             output.WaitFor("Wait to remove channel clientQ-worker-31");
             Assert.Contains("\"id\":\"31\"", standIn.ServerQ.WaitFor("\"action\":\"notify\",\"status\":\"stop\"", 10, sent));
+
+            var again = new Lines();
+            using var second = StandIn.RunWorker(dir, "31 s001", again);
+            again.WaitFor("Listen to clientQ-worker-31", 30);
+            second.Kill();
+            Assert.DoesNotContain(again.Since(0), l => l.Contains("existed"));
         }
 
         [Fact]
