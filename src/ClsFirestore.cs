@@ -83,8 +83,8 @@ namespace calbeTia
             ClsAccount acc = Global.account;
             acc.LoadDocument(doc);
 
-            string apikey = acc.APIKey.Length < 12 ? "" : acc.APIKey.Substring(0, 6) + "**********" + acc.APIKey.Substring(acc.APIKey.Length - 6);
-            string secret = acc.Secret.Length < 12 ? "" : "**********";
+            string apikey = (acc.APIKey ?? "").Length < 12 ? "" : acc.APIKey.Substring(0, 6) + "**********" + acc.APIKey.Substring(acc.APIKey.Length - 6);
+            string secret = (acc.Secret ?? "").Length < 12 ? "" : "**********";
 
             Global.AddInfo("Account:");
             Global.AddInfo("  Broker: " + acc.Broker);

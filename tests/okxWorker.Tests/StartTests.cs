@@ -46,7 +46,7 @@ namespace okxWorker.Tests
         public void StartRefusesMistakes()
         {
             string dir = StandIn.NewFolder("32", "{\"策略\":\"XYZ\"}");
-            File.WriteAllText(Path.Combine(dir, "data/Account/nokey.json"), "{\"APIKey\":\"\",\"Secret\":\"\",\"Broker\":\"okx\"}");
+            File.WriteAllText(Path.Combine(dir, "data/Account/nokey.json"), "{\"Broker\":\"okx\"}");
             File.WriteAllText(Path.Combine(dir, "data/StgPool/33.json"), "{\"account\":\"nokey\",\"stg\":" + Bds + ",\"items\":[],\"trades\":[]}");
             foreach (var (args, message) in new[] {
                 ("32", "Usage:"),
