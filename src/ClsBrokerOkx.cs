@@ -727,14 +727,16 @@ namespace calbeTia
         }
 
         /// <summary>
-        /// Cancels by symbol and numeric id. A non-numeric orderId throws in long.Parse, and that
+        /// Cancels by numeric id on the SWAP of the coin+basecoin symbol: "BTCUSDT" cancels on
+        /// "BTC-USDT-SWAP". A non-numeric orderId throws in long.Parse, and that
         /// and any other exception are only logged, never rethrown.
         /// </summary>
         public override async Task DoCancelOrder(string symbol, string orderId)
         {
             try
             {
-                await _api.Trade.CancelOrderAsync(symbol, long.Parse(orderId));
+                string coin = symbol.Substring(0, symbol.Length - Global.baseCoin.Length);
+                await _api.Trade.CancelOrderAsync(coin + "-" + Global.baseCoin + "-SWAP", long.Parse(orderId));
             }
             catch (Exception ex)
             {

@@ -1,7 +1,8 @@
 // Stand-in for OKX.Api, which is not served here. The REST client answers from a plain in-process
 // stand-in exchange account, one per process and shared by every client: USDT equity from
 // OKX_DEMO_EQUITY (else 10000), market orders that change their instrument's net position at once,
-// limit orders that rest until they are cancelled. The ticker socket reads the local market feed.
+// limit orders that rest until they are cancelled under their own instrument id (a cancel that names
+// another instrument is refused with "Order does not exist"). The ticker socket reads the local market feed.
 // Only the members that okxWorker calls.
 using OKX.Api.Account;
 using OKX.Api.Common;
@@ -170,7 +171,7 @@ namespace OKX.Api
             }));
 
         public Task<OkxRestApiResult<OkxTradeOrderPlaceResponse>> CancelOrderAsync(string instrumentId, long orderId) =>
-            Task.FromResult(_client.Private(() => Exchange.RestingOrders.Remove(orderId)
+            Task.FromResult(_client.Private(() => Exchange.RestingOrders.GetValueOrDefault(orderId) == instrumentId && Exchange.RestingOrders.Remove(orderId)
                 ? new OkxRestApiResult<OkxTradeOrderPlaceResponse> { Data = new OkxTradeOrderPlaceResponse { OrderId = orderId } }
                 : OkxRestApiResult<OkxTradeOrderPlaceResponse>.Fail(51400, "Order does not exist")));
     }

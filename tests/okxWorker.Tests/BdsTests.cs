@@ -1,4 +1,5 @@
 using calbeTia;
+using OKX.Api;
 using Xunit;
 
 namespace okxWorker.Tests
@@ -34,10 +35,11 @@ namespace okxWorker.Tests
             int start = StandIn.Console.Count, sent = standIn.ServerQ.Count;
             var items = Global.workStrategy.listStgItem;
             standIn.Okx(Day, 43000);
-            Until(() => items.Count == 1);
+            Until(() => standIn.ServerQ.Since(sent).Any(l => l.Contains("\"action\":\"update\"")));   // the new item is stored
             var item = (StgItemBDS)items[0];
             standIn.Okx(Day.AddMinutes(1), 43150);     // long; limit take profit at 43450
             Until(() => item.orderId != 0);
+            long takeProfitId = item.orderId;
             standIn.Okx(Day.AddMinutes(2), 43300);     // trailing stop starts at 43250
             Until(() => item.極值 == 43300);
             standIn.Okx(Day.AddMinutes(3), 43260);     // pulled back below 43270
@@ -47,6 +49,9 @@ namespace okxWorker.Tests
             StandIn.Console.WaitFor($"Remove limit order", 10, start);
             StandIn.Console.WaitFor("### [實單] SELL 1.0(0.010) BTCUSDT@43260", 10, start);
             Assert.Equal(0L, item.orderId);
+            var okx = new OkxRestApiClient(new OkxRestApiOptions());
+            okx.SetApiCredentials("key", "secret", "pass");
+            Assert.False((await okx.Trade.CancelOrderAsync("BTC-USDT-SWAP", takeProfitId)).Success);   // no longer rests
             Assert.Equal(new[] { "多進", "多移停" }, Trades.Select(t => t.狀態));
             Assert.All(Trades, t => Assert.Matches(@"^\d+$", t.OrderId));
             string doc = StandIn.Doc("51");
