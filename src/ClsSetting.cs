@@ -35,6 +35,7 @@ namespace calbeTia
             {
                 case "BTC": return unitSize.BTC;
                 case "ETH": return unitSize.ETH;
+                case "BNB": return unitSize.BNB;
                 default: Global.Error("Unsupported token " + coin + " in GetUnit.");
                     return 1.0M;
             }

@@ -383,7 +383,7 @@ namespace calbeTia
 
         public async Task DoBinanceSmartLimitOrder(ClsTradeRecord tr)
         {
-            decimal amount = tr.口數 * Global.unitSize;
+            decimal amount = tr.口數 * Global.unitSize - tr.部分成交量;
             ClsOrder order = new ClsOrder();
             order.coin = tr.幣別;
             order.basecoin = tr.基礎貨幣;
@@ -638,71 +638,78 @@ namespace calbeTia
 
         public virtual async void DoQuote(QuoteEntry qe)
         {
-            if (Global.quoteSymbols == null)
-                return;
-
-            if (qe.symbol == "PINDEX")
+            try
             {
-                Global.AddInfo($"({qe.timestamp:yyyy-MM-dd HH:mm:ss}) {qe.symbol}={qe.price-qe.price2} ({qe.price}, {qe.price2})");
-                await ExecQuote(qe);
-                return;
-            }
+                if (Global.quoteSymbols == null)
+                    return;
 
-            int n = Global.quoteSymbols.Length;
-
-            int qidx = 0;
-            for (qidx = 0; qidx < n; ++qidx)
-            {
-                if (Global.quoteSymbols[qidx] == qe.symbol)
-                    break;
-            }
-            if (qidx == n)
-                return;
-
-            LatestQuotePrice[qidx] = qe.price;
-
-            if (!Global.systemReady)
-                return;
-
-            if (Server == "MANUAL_QUOTE")
-                return;
-
-            int start = (開始時間 / 100) * 60 + (開始時間 % 100);
-            int end = (結束時間 / 100) * 60 + (結束時間 % 100);
-            int ts = qe.timestamp.Hour * 60 + qe.timestamp.Minute;
-            if (ts < start || ts > end) return;
-
-            int tick = ((ts * 60 + qe.timestamp.Second) - 報價偏移 - start * 60) / 報價間隔;
-
-            DateTime t = qe.timestamp - TimeSpan.FromSeconds((double)requiredOffset);
-            int ts2 = t.Hour * 60 + t.Minute;
-            if (requiredTicks.Contains(ts2) && _lastRequird[qidx] != ts2)
-            {
-                _lastRequird[qidx] = ts2;
-            }
-            else if (_lastTick[qidx] == tick)
-                return;
-
-            if (n == 1)
-            {
-                _lastTick[qidx] = tick;
-                Global.AddInfo($"({qe.timestamp:yyyy-MM-dd HH:mm:ss}) {qe.symbol}={qe.price}");
-            }
-            else if (n == 2)
-            {
-                _lastTick[qidx] = tick;
-                _lastPrice[qidx] = qe.price;
-                if (_lastTick[0] != _lastTick[1])
+                if (qe.symbol == "PINDEX")
                 {
-                    return; // wait for the other one
+                    Global.AddInfo($"({qe.timestamp:yyyy-MM-dd HH:mm:ss}) {qe.symbol}={qe.price-qe.price2} ({qe.price}, {qe.price2})");
+                    await ExecQuote(qe);
+                    return;
                 }
 
-                qe.price = _lastPrice[0];
-                qe.price2 = _lastPrice[1];
-                Global.AddInfo($"({qe.timestamp.ToString("yyyy/MM/dd HH:mm:ss")}) {Global.quoteSymbols[0]},{Global.quoteSymbols[1]}={qe.price},{qe.price2}");
-            }
+                int n = Global.quoteSymbols.Length;
 
-            await ExecQuote(qe);
+                int qidx = 0;
+                for (qidx = 0; qidx < n; ++qidx)
+                {
+                    if (Global.quoteSymbols[qidx] == qe.symbol)
+                        break;
+                }
+                if (qidx == n)
+                    return;
+
+                LatestQuotePrice[qidx] = qe.price;
+
+                if (!Global.systemReady)
+                    return;
+
+                if (Server == "MANUAL_QUOTE")
+                    return;
+
+                int start = (開始時間 / 100) * 60 + (開始時間 % 100);
+                int end = (結束時間 / 100) * 60 + (結束時間 % 100);
+                int ts = qe.timestamp.Hour * 60 + qe.timestamp.Minute;
+                if (ts < start || ts > end) return;
+
+                int tick = ((ts * 60 + qe.timestamp.Second) - 報價偏移 - start * 60) / 報價間隔;
+
+                DateTime t = qe.timestamp - TimeSpan.FromSeconds((double)requiredOffset);
+                int ts2 = t.Hour * 60 + t.Minute;
+                if (requiredTicks.Contains(ts2) && _lastRequird[qidx] != ts2)
+                {
+                    _lastRequird[qidx] = ts2;
+                }
+                else if (_lastTick[qidx] == tick)
+                    return;
+
+                if (n == 1)
+                {
+                    _lastTick[qidx] = tick;
+                    Global.AddInfo($"({qe.timestamp:yyyy-MM-dd HH:mm:ss}) {qe.symbol}={qe.price}");
+                }
+                else if (n == 2)
+                {
+                    _lastTick[qidx] = tick;
+                    _lastPrice[qidx] = qe.price;
+                    if (_lastTick[0] != _lastTick[1])
+                    {
+                        return; // wait for the other one
+                    }
+
+                    qe.price = _lastPrice[0];
+                    qe.price2 = _lastPrice[1];
+                    Global.AddInfo($"({qe.timestamp.ToString("yyyy/MM/dd HH:mm:ss")}) {Global.quoteSymbols[0]},{Global.quoteSymbols[1]}={qe.price},{qe.price2}");
+                }
+
+                await ExecQuote(qe);
+            }
+            catch (Exception ex)
+            {
+                Global.AddInfo("DoQuote failed. Exception: " + ex.Message);
+            }
         }
 
         public static void AddStgInfo(StgItemBase sti, string msg)

@@ -99,14 +99,33 @@ namespace okxWorker.Tests
         {
             await StandIn.StartWorker("54", "{\"策略\":\"BDS\",\"模式\":\"實單\",\"交易貨幣\":\"BTC\",\"下單流控\":\"分散下單\",\"每次下單口數\":2,\"下單頻率\":1}");
             var stg = Global.workStrategy;
+            decimal before = await Position();
             var split = new ClsTradeRecord { 口數 = 5, 動作 = "BUY", 幣別 = "BTC", 基礎貨幣 = "USDT", 價格 = 43000, OrderId = "" };
             await stg.DoOkxOrder(split);
             Assert.Matches(@"^\d+,\d+,\d+$", split.OrderId);
 
             stg.下單流控 = "智慧限價單";
-            var smart = new ClsTradeRecord { 口數 = 5, 動作 = "SELL", 幣別 = "BTC", 基礎貨幣 = "USDT", 價格 = 43000, OrderId = "" };
+            var smart = new ClsTradeRecord { 口數 = 5, 動作 = "SELL", 幣別 = "BTC", 基礎貨幣 = "USDT", 價格 = 43000, OrderId = "", 部分成交量 = 0.02m };
             await stg.DoOkxOrder(smart);
             Assert.Matches(@"^\d+$", smart.OrderId);
+            Assert.Equal(2, await Position() - before);   // 5 bought, 3 of 5 sold: 2 were filled before
+        }
+
+        static async Task<decimal> Position()
+        {
+            var okx = new OkxRestApiClient(new OkxRestApiOptions());
+            okx.SetApiCredentials("key", "secret", "pass");
+            return (await okx.Account.GetPositionsAsync()).Data.Where(p => p.InstrumentId == "BTC-USDT-SWAP").Sum(p => p.PositionsQuantity);
+        }
+
+        [Fact]
+        public async Task BnbTradesInItsConfiguredUnit()
+        {
+            await StandIn.StartWorker("55", "{\"策略\":\"BDS\",\"模式\":\"模擬單\",\"交易貨幣\":\"BNB\",\"BD線畫線日\":\"每n分\",\"BD線每n分\":10," + Points + "}");
+            await Global.workStrategy.ExecQuote(new QuoteEntry { symbol = "BNB-USDT-SWAP", timestamp = Day.AddMinutes(10), price = 600 });
+            await Global.workStrategy.ExecQuote(new QuoteEntry { symbol = "BNB-USDT-SWAP", timestamp = Day.AddMinutes(11), price = 700 });
+            var trade = Trades.Single();
+            Assert.Equal(("多進", trade.口數 * 0.01m), (trade.狀態, trade.數量));
         }
     }
 }

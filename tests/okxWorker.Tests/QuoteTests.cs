@@ -47,5 +47,17 @@ namespace okxWorker.Tests
             StandIn.Console.WaitFor(") ETHUSDT,BTCUSDT=3000.5,43000.1", 10, start);
             Assert.Contains("\"price\":3000.5,\"price2\":43000.1", await File.ReadAllTextAsync("Quotes/Worker-62.quote"));
         }
+
+        [Fact]
+        public async Task AFailingStrategyStepIsLoggedAndLaterTicksGoOn()
+        {
+            await StandIn.StartWorker("63", "{\"策略\":\"BDS\",\"模式\":\"模擬單\",\"交易貨幣\":\"BTC\",\"BD線畫線日\":\"每n分\",\"BD線每n分\":1,\"多進場\":\"\"}");
+            int start = StandIn.Console.Count;
+
+            standIn.Okx(Day.AddHours(10).AddMinutes(1), 42001);   // the new item's 目標多 can't be worked out
+            StandIn.Console.WaitFor("DoQuote failed. Exception: ", 10, start);
+            standIn.Okx(Day.AddHours(10).AddMinutes(2), 42002);
+            StandIn.Console.WaitFor("(2026-12-17 10:02:00) BTC-USDT-SWAP=42002", 10, start);
+        }
     }
 }
