@@ -252,8 +252,8 @@ namespace calbeTia
         }
 
         /// <summary>
-        /// Logs and returns DateTime.MinValue on failure instead of throwing, unlike the balance
-        /// and position helpers below, which log and rethrow.
+        /// Returns the server time; API errors are turned into exceptions, logged, and rethrown to
+        /// the caller, like the balance and position helpers below.
         /// </summary>
         public async Task<DateTime> apiServerTime()
         {
@@ -264,7 +264,7 @@ namespace calbeTia
                 throw new Exception(info.Error.Message);
             } catch(Exception ex) {
                 Global.AddInfo("API apiServerTime failed. Exception: " + ex.Message);
-                return DateTime.MinValue;
+                throw;
             }
         }
         /// <summary>

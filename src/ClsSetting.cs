@@ -25,7 +25,7 @@ namespace calbeTia
             ClsUtil.LoadDocumentObject(this, dict);
 
             // "okxSize": { "BTC": 0.01, "ETH": 0.1 }
-            Dictionary<string, object> smap =  dict["okxSize"] as Dictionary<string, object>;
+            Dictionary<string, object> smap =  dict.GetValueOrDefault("okxSize") as Dictionary<string, object>;
             if (smap != null) ClsUtil.LoadDocumentObject(unitSize, smap);
         }
 

@@ -87,7 +87,7 @@ namespace calbeTia
         internal static DateTime TimestampToDateTime(long timestamp)
         {
             // 轉換時間戳
-            DateTime dt = DateTimeOffset.FromUnixTimeMilliseconds(timestamp).DateTime;
+            DateTime dt = DateTimeOffset.FromUnixTimeMilliseconds(timestamp).UtcDateTime;
             return dt;
         }
 
@@ -151,7 +151,7 @@ namespace calbeTia
             {
                 string url = "https://script.google.com/macros/s/";
                 url += "YOUR_SCRIPT_ID/exec?say=";
-                url += $"[worker-{Global.auth.workerId}] {Global.auth.serverId} {info}";
+                url += Uri.EscapeDataString($"[worker-{Global.auth.workerId}] {Global.auth.serverId} {info}");
 
                 using (HttpClient client = new HttpClient())
                 {
