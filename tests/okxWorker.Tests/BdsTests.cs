@@ -49,9 +49,7 @@ namespace okxWorker.Tests
             StandIn.Console.WaitFor($"Remove limit order", 10, start);
             StandIn.Console.WaitFor("### [實單] SELL 1.0(0.010) BTCUSDT@43260", 10, start);
             Assert.Equal(0L, item.orderId);
-            var okx = new OkxRestApiClient(new OkxRestApiOptions());
-            okx.SetApiCredentials("key", "secret", "pass");
-            Assert.False((await okx.Trade.CancelOrderAsync("BTC-USDT-SWAP", takeProfitId)).Success);   // no longer rests
+            Assert.False((await Exchange().Trade.CancelOrderAsync("BTC-USDT-SWAP", takeProfitId)).Success);   // no longer rests
             Assert.Equal(new[] { "多進", "多移停" }, Trades.Select(t => t.狀態));
             Assert.All(Trades, t => Assert.Matches(@"^\d+$", t.OrderId));
             string doc = StandIn.Doc("51");
@@ -111,11 +109,19 @@ namespace okxWorker.Tests
             Assert.Equal(2, await Position() - before);   // 5 bought, 3 of 5 sold: 2 were filled before
         }
 
-        static async Task<decimal> Position()
+        /// <summary>
+        /// A client of the stand-in exchange account that the worker trades on.
+        /// </summary>
+        static OkxRestApiClient Exchange()
         {
             var okx = new OkxRestApiClient(new OkxRestApiOptions());
             okx.SetApiCredentials("key", "secret", "pass");
-            return (await okx.Account.GetPositionsAsync()).Data.Where(p => p.InstrumentId == "BTC-USDT-SWAP").Sum(p => p.PositionsQuantity);
+            return okx;
+        }
+
+        static async Task<decimal> Position()
+        {
+            return (await Exchange().Account.GetPositionsAsync()).Data.Where(p => p.InstrumentId == "BTC-USDT-SWAP").Sum(p => p.PositionsQuantity);
         }
 
         [Fact]
