@@ -21,7 +21,7 @@ namespace calbeTia
             {
                 SubscriberServiceApiClient subscriberService = await new SubscriberServiceApiClientBuilder { EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.BuildAsync();
 
-                TopicName topicName = TopicName.FromProjectTopic("galroza-server", "clientQ");
+                TopicName topicName = TopicName.FromProjectTopic("galroza-server", Global.topicClient);
                 subscriptionName = new SubscriptionName("galroza-server", subid);
 
                 await subscriberService.CreateSubscriptionAsync(subscriptionName, topicName, pushConfig: null, ackDeadlineSeconds: 10);

@@ -51,9 +51,7 @@ namespace calbeTia
 
         public async Task SendString(string msg)
         {
-            string projectId = "galroza-server";
-            string topicId = "serverQ";
-            TopicName topicName = TopicName.FromProjectTopic(projectId, topicId);
+            TopicName topicName = TopicName.FromProjectTopic("galroza-server", Global.topicServer);
             if (_publisher==null) _publisher = await new PublisherClientBuilder { TopicName = topicName, EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.BuildAsync();
             await _publisher.PublishAsync(msg);         
         }
@@ -207,7 +205,7 @@ namespace calbeTia
         {
             StgBase stg = Global.workStrategy;
             if (stg == null) return;
-            if (stg.Server != "MANUAL_QUOTE") return;
+            if (stg.Server != Global.manualQuote) return;
             decimal price = decimal.Parse(sp);
 
             QuoteEntry qe = new QuoteEntry();

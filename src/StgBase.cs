@@ -520,8 +520,7 @@ namespace calbeTia
             int days = Math.Max(7, Global.setting.keepDays);
             DateTime earliestDate = DateTime.Now.AddDays(-days);
 
-            string sn = GetType().Name.Substring(3);
-            Type? itype = Type.GetType("calbeTia.StgItem" + sn);
+            Type? itype = Type.GetType("calbeTia.StgItem" + 策略);
             listStgItem.Clear();
             foreach (Dictionary<string, object> x in items!)
             {
@@ -666,7 +665,7 @@ namespace calbeTia
                 if (!Global.systemReady)
                     return;
 
-                if (Server == "MANUAL_QUOTE")
+                if (Server == Global.manualQuote)
                     return;
 
                 int start = (開始時間 / 100) * 60 + (開始時間 % 100);
