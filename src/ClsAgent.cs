@@ -115,8 +115,7 @@ namespace calbeTia
                     if (!_duringRestart) // 重新登入
                     {
                         _duringRestart = true;
-                        string msg;
-                        msg = "RESTART and login again...";
+                        string msg = "RESTART and login again...";
                         Global.AddInfo(msg);
                         await DoLogout();
                         await Task.Delay(2000);

@@ -352,8 +352,7 @@ namespace calbeTia
                 // and the Coinbase feed.
                 if (Global.premiumIndex)
                 {
-                    string sym = "BTC";
-                    await DoSubscribeBinanceIndex(sym);
+                    await DoSubscribeBinanceIndex("BTC");
                     await DoCoinbaseConnect();
                 }
             }
@@ -525,10 +524,9 @@ namespace calbeTia
         /// The old socket is closed before the 5 s pause, and the new one is opened after it.
         /// </summary>
         private async Task _CoinbaseConnectImp() {
-            string sym = "BTC";
             await DoUnsubscribeCoinbase();
             await Task.Delay(5000);
-            await DoSubscribeCoinbaseIndex(sym);
+            await DoSubscribeCoinbaseIndex("BTC");
         }
         /// <summary>
         /// Sets _canCloseCoinbase before Dispose so that the resulting close event counts as

@@ -237,7 +237,6 @@ namespace calbeTia
             // 只有實單才能手動下單
             if (stg.模式 != "實單") return;
 
-            decimal unitSize = Global.unitSize;
             ClsTradeRecord tr = new ClsTradeRecord();
             tr.編號 = stg.listTrade.Count + 1;
             tr.模式 = stg.模式;
@@ -247,7 +246,7 @@ namespace calbeTia
             tr.口數 = amount;
             tr.幣別 = stg.交易貨幣;
             tr.基礎貨幣 = stg.基礎貨幣;
-            tr.數量 = unitSize * tr.口數;
+            tr.數量 = Global.unitSize * tr.口數;
             tr.價格 = stg.LatestQuotePrice[0];
             tr.狀態 = "手動下單";
             tr.OrderId = "";

@@ -12,9 +12,7 @@ namespace calbeTia
 
         public DateTime TimeStamp()
         {
-            string? ts = this.timestamp;
-            DateTime tempo = DateTime.Parse(ts + "Z").ToUniversalTime();
-            return tempo;
+            return DateTime.Parse(timestamp + "Z").ToUniversalTime();
         }
 
         internal object getDbObject()

@@ -87,8 +87,7 @@ namespace calbeTia
         internal static DateTime TimestampToDateTime(long timestamp)
         {
             // 轉換時間戳
-            DateTime dt = DateTimeOffset.FromUnixTimeMilliseconds(timestamp).UtcDateTime;
-            return dt;
+            return DateTimeOffset.FromUnixTimeMilliseconds(timestamp).UtcDateTime;
         }
 
         internal static long DateTimeToTimestamp(DateTime dt)

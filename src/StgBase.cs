@@ -389,9 +389,7 @@ namespace calbeTia
             order.basecoin = tr.基礎貨幣;
             order.price = tr.價格;
             order.qty = amount * (tr.動作 == "BUY" ? 1 : -1);
-            Task<string> tradeTask = Task.Run(() => Global.agent.DoSmartLimitOrder(order));
-            string order_id = await tradeTask;
-            tr.OrderId = order_id;
+            tr.OrderId = await Task.Run(() => Global.agent.DoSmartLimitOrder(order));
             await StoreItemsAndTrades();
         }
 

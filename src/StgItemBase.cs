@@ -38,8 +38,7 @@ namespace calbeTia {
 
         internal object getDbObject() {
             string json = JsonConvert.SerializeObject(this);
-            var xx = JsonConvert.DeserializeObject<Dictionary<string, object>>(json);
-            return xx;
+            return JsonConvert.DeserializeObject<Dictionary<string, object>>(json);
         }
         #endregion
     }

@@ -278,8 +278,7 @@ namespace calbeTia
                 {
                     await Task.Delay(3000);
                     qe = this._last_qe;
-                    var old_price = qe.price;
-                    old_price = tr.價格;
+                    var old_price = tr.價格;
                     tr.價格 = qe.price;
                     tr.時間 = qe.timestamp.ToString("yyyy/MM/dd HH:mm:ss");
                     Global.AddInfo($"price delay adjust: {old_price} -> {qe.price}");
@@ -287,7 +286,7 @@ namespace calbeTia
 
                 if (sti.狀態 != enum狀態.停止)
                 {
-                    sti.狀態 = (enum狀態)(sti.部位 > 0 ? (int)enum狀態.作多 : sti.部位 < 0 ? (int)enum狀態.作空 : (int)enum狀態.空手);
+                    sti.狀態 = sti.部位 > 0 ? enum狀態.作多 : sti.部位 < 0 ? enum狀態.作空 : enum狀態.空手;
                 }
                 if (sti.部位 != 0) sti.進場價 = qe.price;
 
