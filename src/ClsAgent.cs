@@ -109,8 +109,8 @@ namespace calbeTia
                 return;
             try
             {
-                var restartTime = (DateTime.Now.TimeOfDay - Global.restartTime).TotalSeconds;
-                if (Math.Abs(restartTime) < 6.0)
+                var secondsFromRestart = (DateTime.Now.TimeOfDay - Global.restartTime).TotalSeconds;
+                if (Math.Abs(secondsFromRestart) < 6.0)
                 {
                     if (!_duringRestart) // 重新登入
                     {

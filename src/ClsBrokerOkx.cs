@@ -544,39 +544,39 @@ namespace calbeTia
         }
         /// <summary>
         /// Pairs the first Binance trade of each second with a Coinbase ticker from the same second
-        /// of day. Example: a trade at 10:15:07 gives x=615 and y=36907. If "C36907" is waiting,
-        /// that entry takes this price in price, keeps its Coinbase price2 and timestamp, and is
-        /// emitted; the dictionary is then cleared and _quoted_ts set to 615. Otherwise a new
-        /// PINDEX entry holding only price is stored under "B36907".
+        /// of day. Example: a trade at 10:15:07 gives minuteOfDay=615 and secondOfDay=36907. If
+        /// "C36907" is waiting, that entry takes this price in price, keeps its Coinbase price2 and
+        /// timestamp, and is emitted; the dictionary is then cleared and _quoted_ts set to 615.
+        /// Otherwise a new PINDEX entry holding only price is stored under "B36907".
         /// </summary>
         private void BinanceIndexHandler(CryptoExchange.Net.Sockets.DataEvent<BinanceStreamAggregatedTrade> data) {
             DateTime ts = data.Data.TradeTime;
-            int x = ts.Hour * 60 + ts.Minute;
-            int y = x * 60 + ts.Second;
-            if (y == _last_binance) return;
-            _last_binance = y;
+            int minuteOfDay = ts.Hour * 60 + ts.Minute;
+            int secondOfDay = minuteOfDay * 60 + ts.Second;
+            if (secondOfDay == _last_binance) return;
+            _last_binance = secondOfDay;
             // Nothing is paired in the minute of the first tick or in the minute of the last
             // emitted index.
-            if (_quoted_ts == -1 || _quoted_ts == x) {
-                _quoted_ts = x;
+            if (_quoted_ts == -1 || _quoted_ts == minuteOfDay) {
+                _quoted_ts = minuteOfDay;
             } else {
                 QuoteEntry? clsq = null;
                 bool bQuote = false;
                 lock(_index_lock) {
-                    var key_old = $"B{y}";
-                    var key_new = $"C{y}";
-                    if (_dictQuote.ContainsKey(key_new)) {
-                        clsq = _dictQuote[key_new];
+                    var key_binance = $"B{secondOfDay}";
+                    var key_coinbase = $"C{secondOfDay}";
+                    if (_dictQuote.ContainsKey(key_coinbase)) {
+                        clsq = _dictQuote[key_coinbase];
                         clsq.price = data.Data.Price;
                         _dictQuote.Clear();
-                        _quoted_ts = x;
+                        _quoted_ts = minuteOfDay;
                         bQuote = true;
                     } else {
                         clsq = new QuoteEntry();
                         clsq.symbol = "PINDEX";
                         clsq.timestamp = ts;
                         clsq.price = data.Data.Price;
-                        _dictQuote[key_old] = clsq;
+                        _dictQuote[key_binance] = clsq;
                     }
                 }  // End of lock
                 // 執行報價 runs after the lock has been released.
@@ -596,31 +596,31 @@ namespace calbeTia
                     // duplicate second.
                     _coinbaseConnnectedSuccess = true;
                     var ts = tick.Time.DateTime;
-                    int x = ts.Hour * 60 + ts.Minute;
-                    int z = x * 60 + ts.Second;
-                    if (z == _last_coinbase) return;
-                    _last_coinbase = z;
-                    if (_quoted_ts == -1 || _quoted_ts == x) {
-                        _quoted_ts = x;
+                    int minuteOfDay = ts.Hour * 60 + ts.Minute;
+                    int secondOfDay = minuteOfDay * 60 + ts.Second;
+                    if (secondOfDay == _last_coinbase) return;
+                    _last_coinbase = secondOfDay;
+                    if (_quoted_ts == -1 || _quoted_ts == minuteOfDay) {
+                        _quoted_ts = minuteOfDay;
                         return;
                     }
                     QuoteEntry? clsq = null;
                     bool bQuote = false;
                     lock (_index_lock) {
-                        var key_old = $"B{z}";
-                        var key_new = $"C{z}";
-                        if (_dictQuote.ContainsKey(key_old)) {
-                            clsq = _dictQuote[key_old];
+                        var key_binance = $"B{secondOfDay}";
+                        var key_coinbase = $"C{secondOfDay}";
+                        if (_dictQuote.ContainsKey(key_binance)) {
+                            clsq = _dictQuote[key_binance];
                             clsq.price2 = tick.Price;
                             _dictQuote.Clear();
-                            _quoted_ts = x;
+                            _quoted_ts = minuteOfDay;
                             bQuote = true;
                         } else {
                             clsq = new QuoteEntry();
                             clsq.symbol = "PINDEX";
                             clsq.timestamp = ts;
                             clsq.price2 = tick.Price;
-                            _dictQuote[key_new] = clsq;
+                            _dictQuote[key_coinbase] = clsq;
                         }
                     } // End of lock
                     if (bQuote) 執行報價(clsq!);

@@ -258,10 +258,10 @@ namespace calbeTia
 
             foreach (PropertyInfo pi in data)
             {
-                object[] attzs = pi.GetCustomAttributes(typeof(BrowsableAttribute), false);
-                if (attzs.Length > 0)
+                object[] attrs = pi.GetCustomAttributes(typeof(BrowsableAttribute), false);
+                if (attrs.Length > 0)
                 {
-                    BrowsableAttribute? ba = attzs[0] as BrowsableAttribute;
+                    BrowsableAttribute? ba = attrs[0] as BrowsableAttribute;
                     if (!ba!.Browsable)
                         continue;
                 }
